@@ -6,7 +6,7 @@ using System.Windows.Media.Animation;
 using SharpGL;
 using SharpGL.WPF;
 
-using ClientThread;
+using static DNN3DSelect.ClientThread;
 
 using System.Collections.Concurrent;
 
@@ -17,7 +17,6 @@ using System.Windows.Controls;
 
 using System.Globalization;
 
-using Label = ClientThread.Label;
 
 namespace DNN3DSelect
 {
@@ -115,7 +114,7 @@ namespace DNN3DSelect
 			
 			Objects objs = new Objects();
 			
-			foreach (Label l in entry.Labels) {
+			foreach (ClientThread.Label l in entry.Labels) {
                 objs.Add(new Object(l.Position, l.Size, l.VecIn, l.VecOut, l.Caption, (int) l.ID));
             }
             
@@ -224,7 +223,7 @@ namespace DNN3DSelect
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
 			try {
-				exposureTime.Value = ClientThread.ClientThread.Instance.GetExposureTime();
+				exposureTime.Value = ClientThread.Instance.GetExposureTime();
 			}catch {
 				exposureTime.Value = 0;
 			}
@@ -253,7 +252,7 @@ namespace DNN3DSelect
 		
 		private void ExposureTime_Save(object sender, double value)
 		{
-			ClientThread.ClientThread.Instance.SetExposureTime(value);
+			ClientThread.Instance.SetExposureTime(value);
 		}
 		
 		private void PointSize_Change(object sender, double value)
@@ -330,7 +329,7 @@ namespace DNN3DSelect
                         ctrlFruitType.Value,
                         ctrlFruitColor.Value
                     );
-                ClientThread.ClientThread.Instance.UpdateMetadata(entry.ID, metadata);
+                ClientThread.Instance.UpdateMetadata(entry.ID, metadata);
                 // This also clears the unsaved-labels flag even though labels were not sent.
                 objectsModified = false;
             }catch(Exception) {
@@ -387,11 +386,11 @@ namespace DNN3DSelect
         private void SaveLabel_Click(object sender, RoutedEventArgs e)
         {
             try {
-                List<Label> labels = new List<Label>();
+                List<ClientThread.Label> labels = new List<ClientThread.Label>();
                 foreach(Object obj in objects.All) {
                     if(obj.Label.Text != null) {
                         // Objects without text are never sent; non-positive IDs are sent as 0.
-                        labels.Add(new Label((uint) (obj.Label.ID > 0 ? obj.Label.ID : 0),
+                        labels.Add(new ClientThread.Label((uint) (obj.Label.ID > 0 ? obj.Label.ID : 0),
                                     obj.Label.Text,
                                     obj.Position,
                                     obj.Size,
@@ -399,7 +398,7 @@ namespace DNN3DSelect
                                     obj.VectorOut));
                     }
                 }
-                ClientThread.ClientThread.Instance.UpdateLabels(entry.ID, labels);
+                ClientThread.Instance.UpdateLabels(entry.ID, labels);
                 objectsModified = false;
             }catch(Exception) {
                 MessageBox.Show(FindResource("LabelsSaveError").ToString(), Title, MessageBoxButton.OK, MessageBoxImage.Hand);
