@@ -665,6 +665,7 @@ namespace DNN3DSelect
 														for(int i = 0; i < labels.Count; i++)
 														{
 															list[i] = new ServiceClient.Label();
+															list[i].id = labels[i].ID;
 															list[i].caption = labels[i].Caption;
 															list[i].x = labels[i].Position.X;
 															list[i].y = labels[i].Position.Y;

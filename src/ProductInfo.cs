@@ -60,7 +60,7 @@ namespace DNN3DSelect
     private ProductInfo()
     {
       // product name
-      Assembly assembly = typeof(MainWindow).Assembly;
+      Assembly assembly = typeof(ProductInfo).Assembly;
       AssemblyTitleAttribute nameAttribute =
         Attribute.GetCustomAttribute(assembly, typeof(AssemblyTitleAttribute)) as AssemblyTitleAttribute;
       if (nameAttribute != null)
