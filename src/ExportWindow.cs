@@ -30,10 +30,10 @@ namespace DNN3DSelect
         /// </summary>
         private Status status = Status.Done;
         /// <summary>
-        /// Holds the server palette setting while the window is active, so Window_Closed can put it
+        /// Holds the palette setting from when the window was made, so Window_Closed can put it
         /// back.
         /// </summary>
-        private bool usePalette = true;
+        private bool usePalette = ClientThread.Instance.UsePalette;
         private DispatcherTimer timer;
         private List<uint> export;
         private int iterator;
@@ -819,9 +819,7 @@ namespace DNN3DSelect
 
             // While this window is active the server is asked for images without the palette and
             // with the detection export size. Window_Closed restores the palette and turns the
-            // size flag off. Activated can fire more than once, and later firings save the flag
-            // already set to false.
-            usePalette = ClientThread.Instance.UsePalette;
+            // size flag off.
             ClientThread.Instance.UsePalette = false;
             ClientThread.Instance.YoloSize = true;
         }

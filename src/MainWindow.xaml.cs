@@ -90,6 +90,11 @@ namespace DNN3DSelect
             InitializeComponent();
             Title = FindResource("WindowCaption").ToString();
 			
+			datasetId.ButtonUpHandler = new DatasetId.EventHandler(Dataset_Up);
+			datasetId.ButtonDownHandler = new DatasetId.EventHandler(Dataset_Down);
+			exposureTime.OnSaveHandler = new ExposureTime.SaveHandler(ExposureTime_Save);
+			pointSize.OnChangeHandler = new PointSizeSlider.ChangeHandler(PointSize_Change);
+			
 			objects.AddEventHandler(new Objects.EventHandler(ObjectsEventHandler));
 			render2D.UpdateObjects(objects);
             render3D.UpdateObjects(objects);
@@ -330,8 +335,6 @@ namespace DNN3DSelect
                         ctrlFruitColor.Value
                     );
                 ClientThread.Instance.UpdateMetadata(entry.ID, metadata);
-                // This also clears the unsaved-labels flag even though labels were not sent.
-                objectsModified = false;
             }catch(Exception) {
                 MessageBox.Show(FindResource("MetadataSaveError").ToString(), Title, MessageBoxButton.OK, MessageBoxImage.Hand);
             }

@@ -126,8 +126,8 @@ namespace DNN3DSelect
         }
 
         /// <summary>
-        /// Removes the selected object and moves the selection one step back, so deleting index 0
-        /// leaves -1 even if objects remain. With no selection, selected still drops below -1.
+        /// Removes the selected object, if any, and selects the one before it, else the first; with
+        /// no objects left the selection is -1.
         /// </summary>
         public void DeleteSelected()
         {
@@ -135,8 +135,7 @@ namespace DNN3DSelect
             {
                 objects.RemoveAt(selected);
             }
-            // Runs even when nothing was removed.
-            selected--;
+            SelectedIndex = selected - 1;
             InvokeHandlers();
         }
 
