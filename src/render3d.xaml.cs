@@ -312,9 +312,7 @@ namespace DNN3DSelect
         public float PointRadius
         {
             get { return this.point_radius; }
-            // The setter stores the value divided by POINT_CLOUD_SCALE, and the getter returns the
-            // stored value. Setting 0.5 makes the getter return 0.1.
-            set { this.point_radius = value / (float)POINT_CLOUD_SCALE; }
+            set { this.point_radius = value; }
         }
 
         /// <summary>
