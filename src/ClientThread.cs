@@ -145,7 +145,7 @@ namespace DNN3DSelect
 
 			public List<string> Values
 			{
-				get { return new List<string>(values); }
+				get { return (values != null) ? new List<string>(values) : null; }
 			}
 		}
 
@@ -472,6 +472,8 @@ namespace DNN3DSelect
 		private bool usePalette = true;
 		private bool yoloSize = false;
 		private static readonly object access = new object();
+		// The worker keeps one entry, so the calls that read it take turns: each copies its own.
+		private static readonly object entryAccess = new object();
 		private ServiceClient client;
 		private List<ClientRequest> requests;
 		private Entry entry;
@@ -763,9 +765,11 @@ namespace DNN3DSelect
 			}
 			Entry _entry = new Entry(entry.entry_id, new Metadata(entry.metadata.data_set_type, entry.metadata.sensors_set, new CameraPos(new Point3D(entry.metadata.camera_pos.x, entry.metadata.camera_pos.y, entry.metadata.camera_pos.z), new Point3D(entry.metadata.camera_pos.angle_x, entry.metadata.camera_pos.angle_y, 0.0)), new CameraFOV(entry.metadata.camera_fov.horizontal, entry.metadata.camera_fov.vertical), entry.metadata.camera_sensor, entry.metadata.camera_focal_length, entry.metadata.lidar_type, entry.metadata.wind, entry.metadata.fog, entry.metadata.precipitation, entry.metadata.time_of_day, entry.metadata.orchard_type, entry.metadata.fruit_type, entry.metadata.fruit_color), labels, entry.images, entry.point_clouds);
 
-			_entry.Image = client.GetImage(_entry.ID, 0, yoloSize).Result;
+			using (Bitmap image = client.GetImage(_entry.ID, 0, yoloSize).Result) _entry.Image = image;
 			_entry.Data = client.GetData(_entry.ID, 0, usePalette).Result;
 
+			// The new entry is complete, so the one it replaces is released.
+			if (this.entry != null) this.entry.Dispose();
 			return _entry;
 		}
 
@@ -833,7 +837,11 @@ namespace DNN3DSelect
 
 				lock(access)
 				{
-					if (!enabled) throw new Exception("Client thread has been stopped");
+					if (!enabled)
+					{
+						requests.RemoveAll(request => request.Identifier == identifier);
+						throw new Exception("Client thread has been stopped");
+					}
 
 					for(int i = 0; i < requests.Count; i++)
 					{
@@ -897,10 +905,13 @@ namespace DNN3DSelect
 
 		public Entry Get(UInt32 id)
 		{
-			ProcessRequest(ClientRequest.Type.GetSet, id);
-			lock (access)
+			lock (entryAccess)
 			{
-				return new Entry(entry);
+				ProcessRequest(ClientRequest.Type.GetSet, id);
+				lock (access)
+				{
+					return new Entry(entry);
+				}
 			}
 		}
 
@@ -928,28 +939,37 @@ namespace DNN3DSelect
 
 		public Entry Delete(uint id)
 		{
-			ProcessRequest(ClientRequest.Type.DeleteSet, id);
-			lock (access)
+			lock (entryAccess)
 			{
-				return new Entry(entry);
+				ProcessRequest(ClientRequest.Type.DeleteSet, id);
+				lock (access)
+				{
+					return new Entry(entry);
+				}
 			}
 		}
 
 		public Entry GetNew()
 		{
-			ProcessRequest(ClientRequest.Type.GetNewSet, 0);
-			lock (access)
+			lock (entryAccess)
 			{
-				return new Entry(entry);
+				ProcessRequest(ClientRequest.Type.GetNewSet, 0);
+				lock (access)
+				{
+					return new Entry(entry);
+				}
 			}
 		}
 
 		public Entry GetLatest()
 		{
-			ProcessRequest(ClientRequest.Type.GetLatestSet, 0);
-			lock (access)
+			lock (entryAccess)
 			{
-				return new Entry(entry);
+				ProcessRequest(ClientRequest.Type.GetLatestSet, 0);
+				lock (access)
+				{
+					return new Entry(entry);
+				}
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Web;
 
 namespace DNN3DSelect
 {
@@ -57,11 +58,11 @@ namespace DNN3DSelect
 
 
         /// <summary>
-        /// Writes the text between quotes exactly as stored.
+        /// Writes the text between quotes, escaped as a JSON string.
         /// </summary>
         public string Dump()
         {
-            return "{\"text\":\"" + this.text + "\",\"id\":" + this.id.ToString() + "}";
+            return "{\"text\":\"" + HttpUtility.JavaScriptStringEncode(this.text) + "\",\"id\":" + this.id.ToString() + "}";
         }
     }
 

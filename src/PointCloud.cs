@@ -113,9 +113,8 @@ namespace DNN3DSelect
                 throw new Exception("Invalid point cloud file format");
             }
             uint n = (uint)(bytes[ptr++] | bytes[ptr++] << 8 | bytes[ptr++] << 16 | bytes[ptr++] << 24);
-            // n * 3 * 8 + n * 4 is evaluated in uint, so a very large n wraps around and can pass
-            // this check.
-            if (bytes.Length - ptr < n * 3 * 8 + n * 4)
+            // n * 3 * 8 + n * 4 is evaluated in long, so a very large n cannot wrap around.
+            if (bytes.Length - ptr < (long)n * 3 * 8 + (long)n * 4)
             {
                 throw new Exception("Invalid point cloud file format");
             }

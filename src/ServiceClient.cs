@@ -11,6 +11,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Drawing;
 using System.Globalization;
+using System.Web;
 
 namespace DNN3DSelect
 {
@@ -199,7 +200,8 @@ namespace DNN3DSelect
 
         /// <summary>
         /// Builds a query of the form name=v1;v2&amp;name2=v3, using only filters of type "str".
-        /// For example, fruit_type with values [apple, pear] gives fruit_type=apple;pear.
+        /// For example, fruit_type with values [apple, pear] gives fruit_type=apple;pear. Names and
+        /// values are URL-encoded, so "SOUR CHERRY" goes as SOUR%20CHERRY.
         /// </summary>
         public async Task<uint[]> Find(Filter[] filters)
         {
@@ -218,7 +220,7 @@ namespace DNN3DSelect
                             {
                                 values += ";";
                             }
-                            values += val;
+                            values += Uri.EscapeDataString(val);
                         }
                         // A filter with no values, or whose values join to nothing, is left out
                         // entirely. With no usable filters the request is just "data_set/find?".
@@ -228,7 +230,7 @@ namespace DNN3DSelect
                             {
                                 uriOptions += "&";
                             }
-                            uriOptions += value.name + "=" + values;
+                            uriOptions += Uri.EscapeDataString(value.name) + "=" + values;
                         }
                     }
                 }
@@ -329,7 +331,7 @@ namespace DNN3DSelect
                     jsonString += ",";
                 }
                 jsonString += "{\"id\":" + label.id.ToString()
-                    + ",\"caption\":\"" + label.caption + "\""
+                    + ",\"caption\":\"" + HttpUtility.JavaScriptStringEncode(label.caption) + "\""
                     + ",\"x\":" + label.x.ToString(CultureInfo.InvariantCulture)
                     + ",\"y\":" + label.y.ToString(CultureInfo.InvariantCulture)
                     + ",\"z\":" + label.z.ToString(CultureInfo.InvariantCulture)
@@ -360,16 +362,16 @@ namespace DNN3DSelect
         {
             SetAuthentication();
 
-            // Only these eight string fields are sent. Camera, lidar, sensor and focal length
-            // values are not part of the update.
-            string jsonString = "{\"data_set_type\":\"" + metadata.data_set_type + "\""
-                + ",\"wind\":\"" + metadata.wind + "\""
-                + ",\"fog\":\"" + metadata.fog + "\""
-                + ",\"precipitation\":\"" + metadata.precipitation + "\""
-                + ",\"time_of_day\":\"" + metadata.time_of_day + "\""
-                + ",\"orchard_type\":\"" + metadata.orchard_type + "\""
-                + ",\"fruit_type\":\"" + metadata.fruit_type + "\""
-                + ",\"fruit_color\":\"" + metadata.fruit_color + "\"}";
+            // Only these eight string fields are sent, each escaped as a JSON string. Camera,
+            // lidar, sensor and focal length values are not part of the update.
+            string jsonString = "{\"data_set_type\":\"" + HttpUtility.JavaScriptStringEncode(metadata.data_set_type) + "\""
+                + ",\"wind\":\"" + HttpUtility.JavaScriptStringEncode(metadata.wind) + "\""
+                + ",\"fog\":\"" + HttpUtility.JavaScriptStringEncode(metadata.fog) + "\""
+                + ",\"precipitation\":\"" + HttpUtility.JavaScriptStringEncode(metadata.precipitation) + "\""
+                + ",\"time_of_day\":\"" + HttpUtility.JavaScriptStringEncode(metadata.time_of_day) + "\""
+                + ",\"orchard_type\":\"" + HttpUtility.JavaScriptStringEncode(metadata.orchard_type) + "\""
+                + ",\"fruit_type\":\"" + HttpUtility.JavaScriptStringEncode(metadata.fruit_type) + "\""
+                + ",\"fruit_color\":\"" + HttpUtility.JavaScriptStringEncode(metadata.fruit_color) + "\"}";
 
             using (HttpContent jsonContent = new StringContent(jsonString))
             {
@@ -395,7 +397,8 @@ namespace DNN3DSelect
             // while the stream is still open.
             using (MemoryStream memoryStream = new MemoryStream(await imageTask))
             {
-                using (Bitmap readImage = new Bitmap(System.Drawing.Image.FromStream(memoryStream)))
+                using (System.Drawing.Image streamImage = System.Drawing.Image.FromStream(memoryStream))
+                using (Bitmap readImage = new Bitmap(streamImage))
                 {
                     // Do weird initialization to avoid Exception in System.Drawing.Image.Save Indexed images are
                     // not supported.

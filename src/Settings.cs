@@ -47,15 +47,17 @@ namespace DNN3DSelect
         {
             lock (access)
             {
-                RegistryKey dnnKey = Registry.CurrentUser.
-                    CreateSubKey("Software").CreateSubKey(ProductInfo.Instance.CompanyName).CreateSubKey(ProductInfo.Instance.ProductName);
-                try
+                using (RegistryKey dnnKey = Registry.CurrentUser.
+                    CreateSubKey("Software\\" + ProductInfo.Instance.CompanyName + "\\" + ProductInfo.Instance.ProductName))
                 {
-                    dnnKey.SetValue("ServiceAddress", serviceAddress);
-                }
-                catch (Exception e)
-                {
-                    throw new Exception("Couldn't save settings, reason: " + e.Message);
+                    try
+                    {
+                        dnnKey.SetValue("ServiceAddress", serviceAddress);
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Couldn't save settings, reason: " + e.Message);
+                    }
                 }
             }
         }

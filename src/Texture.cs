@@ -17,7 +17,8 @@ namespace DNN3DSelect
 
         public Texture(string filename, bool alpha = false)
         {
-            using (Bitmap loadedBitmap = new Bitmap(System.Drawing.Image.FromFile(filename)))
+            using (System.Drawing.Image fileImage = System.Drawing.Image.FromFile(filename))
+            using (Bitmap loadedBitmap = new Bitmap(fileImage))
             {
                 width = loadedBitmap.Width; height = loadedBitmap.Height;
                 using (Bitmap newBitmap = loadedBitmap.Clone(new Rectangle(0, 0, width, height), PixelFormat.Format32bppArgb))

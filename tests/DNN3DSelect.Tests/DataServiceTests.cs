@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DNN3DSelect.Tests
@@ -51,6 +53,12 @@ namespace DNN3DSelect.Tests
             Assert.Equal(60.0, entry.Metadata.CameraFOV.Horizontal);
             Assert.Equal(new[] { "apple", "apple" }, entry.Labels.Select(l => l.Caption));
             Assert.Throws<Exception>(() => Client.Get(999999));
+
+            // A capture asked for at the same time keeps its own dataset.
+            Task<ClientThread.Entry> load = Task.Factory.StartNew(() => Client.Get(1), TaskCreationOptions.LongRunning);
+            Task<ClientThread.Entry> capture = Task.Factory.StartNew(() => Client.GetNew(), TaskCreationOptions.LongRunning);
+            Assert.Equal(1u, load.Result.ID);
+            Assert.NotEqual(1u, capture.Result.ID);
         }
 
         [Fact]
@@ -81,12 +89,12 @@ namespace DNN3DSelect.Tests
         public void SavedLabelsComeBackAndNewOnesGetIds()
         {
             ClientThread.Label kept = Client.Get(3).Labels[0];
-            var added = new ClientThread.Label(0, "branch", new Point3D(0.1, 0.2, 1.5), new Point3D(0.3, 0.4, 0.5), new Point2D(10.0, -20.0), new Point2D(30.0, 45.5));
+            var added = new ClientThread.Label(0, "branch \"B2\"", new Point3D(0.1, 0.2, 1.5), new Point3D(0.3, 0.4, 0.5), new Point2D(10.0, -20.0), new Point2D(30.0, 45.5));
 
             Client.UpdateLabels(3, new List<ClientThread.Label> { kept, added });
             List<ClientThread.Label> labels = Client.Get(3).Labels;
 
-            Assert.Equal(new[] { kept.Caption, "branch" }, labels.Select(l => l.Caption));
+            Assert.Equal(new[] { kept.Caption, "branch \"B2\"" }, labels.Select(l => l.Caption));
             Assert.Equal(kept.ID, labels[0].ID);
             Assert.NotEqual(0u, labels[1].ID);
             Assert.NotEqual(kept.ID, labels[1].ID);
@@ -137,6 +145,17 @@ namespace DNN3DSelect.Tests
             {
                 Client.UsePalette = usePalette;
             }
+        }
+
+        [Fact]
+        public void StoppingTheClientEndsItsWorkerWhileACallWaits()
+        {
+            var client = (ClientThread)Activator.CreateInstance(typeof(ClientThread), true);
+            Task<double> waiting = Task.Run(() => client.GetExposureTime());
+            Thread.Sleep(100);
+
+            Assert.True(Task.Run(() => client.Dispose()).Wait(5000));
+            Assert.Throws<AggregateException>(() => waiting.Result);
         }
 
         [Fact]

@@ -1,3 +1,7 @@
+using System.Runtime.Serialization.Json;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
 using Xunit;
 
 namespace DNN3DSelect.Tests
@@ -21,6 +25,18 @@ namespace DNN3DSelect.Tests
             Assert.Equal(System.Math.Max(count - 1, 0), objects.Count);
             Assert.Equal(expectedIndex, objects.SelectedIndex);
             Assert.Equal(expectedText, objects.Selected?.Label.Text);
+        }
+
+        [Fact]
+        public void DumpIsJsonThatKeepsAQuotedLabel()
+        {
+            var obj = new Object(new Point3D(0.5, 0.25, 1.5), new Point3D(0.1, 0.2, 0.3), null, null, "apple \"Gala\"", 7);
+
+            XElement dump = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(obj.Dump()), XmlDictionaryReaderQuotas.Max));
+
+            Assert.Equal("apple \"Gala\"", dump.Element("label").Element("text").Value);
+            Assert.Equal("7", dump.Element("label").Element("id").Value);
+            Assert.Equal("0.25", dump.Element("y").Value);
         }
     }
 }
