@@ -127,9 +127,8 @@ namespace DNN3DSelect
                     first = false;
                 else
                     text += ",";
-                // Names are quoted without escaping, so a label caption that contains a quote
-                // yields a broken list.
-                text += "'" + s + "'";
+                // A quote inside a name is doubled, as YAML's single-quoted strings need.
+                text += "'" + s.Replace("'", "''") + "'";
             }
 
             text += "]" + Environment.NewLine;
@@ -826,6 +825,8 @@ namespace DNN3DSelect
 
         private void Window_Closed(object sender, EventArgs e)
         {
+            // Closing ends an export in progress after the current step, as Cancel does.
+            timer.Stop();
             ClientThread.Instance.UsePalette = usePalette;
             ClientThread.Instance.YoloSize = false;
             if (Owner != null) {

@@ -123,12 +123,13 @@ namespace DNN3DSelect
             {
                 // Every selected name that still exists is marked. Names that were dropped from
                 // options are skipped.
+                value.UnselectAll();
                 foreach (string select in selected)
                 {
                     int index = value.Items.IndexOf(GetTranslated(select));
 
                     if (index >= 0)
-                        value.SelectedIndex = index;
+                        value.SelectedItems.Add(value.Items[index]);
                 }
             }
             else if (value.Items.Count > 0)

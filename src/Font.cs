@@ -342,8 +342,8 @@ namespace DNN3DSelect
                 string test = this.chars[middle].Code;
 
                 // Compares only as many characters as the candidate code has, so multi-character
-                // codes can match.
-                if (StringCompare(test, text.Substring(offset, test.Length)))
+                // codes can match; near the end of the text only the characters left.
+                if (StringCompare(test, text.Substring(offset, Math.Min(test.Length, text.Length - offset))))
                     end = middle;
                 else
                     begin = middle + 1;

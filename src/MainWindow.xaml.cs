@@ -244,8 +244,11 @@ namespace DNN3DSelect
         
         private void Dataset_Down(object sender)
 		{
+			// There is no dataset before ID 0.
+			if(entry.ID == 0) {
+				return;
+			}
             SaveObjects(sender);
-			// With entry.ID at 0 the unsigned subtraction wraps to UInt32.MaxValue.
 			PerformOperation(LoaderWindow.OperationType.Load, entry.ID - 1);
 		}
 		

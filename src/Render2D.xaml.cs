@@ -99,6 +99,9 @@ namespace DNN3DSelect
             // the whole image no matter what its pixel size is.
             this.texture.Normalize(TEXTURE_SIZE);
 
+            // A new image starts unzoomed, so scale is reset before koef uses it.
+            scale = 1;
+
             // koef is the ratio of the image's on-screen height to the view height at the current
             // zoom, both measured against the view width. For a 1000x500 view showing a 1000x1000
             // image at scale 1, koef = 1000*1000/(500*1000*1) = 2, so only half the image height
@@ -109,9 +112,6 @@ namespace DNN3DSelect
             // vertically. With koef = 0.5, offset.Y = -0.5*0.5/0.5 = -0.5, so the texture starts
             // half an image-height above the view top. When koef >= 1 the offset is clamped to 0.
             offset = new Point(0, Math.Min(-0.5 * (1 - koef) / koef, 0));
-            // Scale is reset after koef has been used to compute the offset, so the centring is
-            // based on the previous zoom level, not on scale 1.
-            scale = 1;
 
             return data;
         }
@@ -133,7 +133,10 @@ namespace DNN3DSelect
 
             this.texture.Normalize(TEXTURE_SIZE);
 
-            double koef = render_size.X * image_size.Y / (render_size.Y * image_size.X * scale);
+            // A new image starts unzoomed at its top, centred vertically when shorter than the view.
+            scale = 1;
+            offset = new Point(0, 0);
+            ValidateOffset();
 
             return data;
         }
@@ -804,7 +807,11 @@ namespace DNN3DSelect
                     // This relies on objects.Selected still being set, as it was when
                     // selected_point was chosen.
                     if (objects != null)
+                    {
                         objects.Selected.Fix();
+                        // The box was changed in place, so the objects' handlers are told.
+                        objects.InvokeHandlers();
+                    }
 
                     UpdateSelectedPoint(args.GetPosition(this));
                 }

@@ -658,7 +658,7 @@ namespace DNN3DSelect
 
             pos = Matrix4x4.Translate(-1.0 + 2 * AXIS_LEFT_OFFSET, -1.0 + 2 * AXIS_BOTTOM_OFFSET, 0.0) *
               Matrix4x4.Perspective(2 * dw, 2 * dh, 1.0, 1000.0) *
-              Matrix4x4.Translate(0.0, 0.0, (1.0 + AXIS_LENGTH + AXIS_ARROW_LENGTH)) *
+              Matrix4x4.Translate(0.0, 0.0, -(1.0 + AXIS_LENGTH + AXIS_ARROW_LENGTH)) *
               Matrix4x4.RotationX(-observer_angle.Y) * Matrix4x4.RotationY(-observer_angle.X) *
               new Vector4x1(0.0, 0.0, -AXIS_LENGTH - 2 * AXIS_ARROW_LENGTH, 1.0);
             font.RenderTextGL(gl, "Z", (float)pos.X * (float)font.ScreenRatio / -(float)pos.Z,
@@ -746,7 +746,7 @@ namespace DNN3DSelect
                   (double)((point.Color >> 8) & 0xFF) / 256.0,
                   (double)(point.Color & 0xFF) / 256.0, alpha);
                 // The pentagon is split into three triangles: 0-1-4, 4-1-2 and 4-2-3. Their
-                // winding has to stay consistent with the CCW front face set at initialisation,
+                // winding has to stay consistent with the CW front face set at initialisation,
                 // because face culling is enabled. Z is negated to turn the data's
                 // forward-positive depth into OpenGL's forward-negative Z.
                 gl.Vertex(x + relative_pos_cam[0].X, y + relative_pos_cam[0].Y, -z - relative_pos_cam[0].Z);
@@ -1113,9 +1113,10 @@ namespace DNN3DSelect
         {
             OpenGL gl = args.OpenGL;
 
-            // Only CCW faces are drawn. Any new geometry must keep that winding or it will vanish.
+            // Only CW faces are drawn, the winding all geometry here has as seen on screen. Any new
+            // geometry must keep that winding or it will vanish.
             gl.Enable(OpenGL.GL_CULL_FACE);
-            gl.FrontFace(OpenGL.GL_CCW);
+            gl.FrontFace(OpenGL.GL_CW);
         }
 
         private void OpenGLControl_Resized(object sender, OpenGLEventArgs args)
@@ -1235,6 +1236,8 @@ namespace DNN3DSelect
                                 if (this.objects.Selected.Size.Z < 0.0)
                                     this.objects.Selected.Size.Z = 0.0;
                             }
+                            // The box was changed in place, so the objects' handlers are told.
+                            this.objects.InvokeHandlers();
                         }
                         break;
                     case MouseAction.Vectors:
@@ -1275,6 +1278,7 @@ namespace DNN3DSelect
                                 while (this.objects.Selected.VectorOut.X > 90)
                                     this.objects.Selected.VectorOut.X = 90;
                             }
+                            this.objects.InvokeHandlers();
                         }
                         break;
                 }

@@ -31,7 +31,7 @@ namespace SharpGL
         public const uint GL_QUADS = 0x0007;
         public const uint GL_SRC_ALPHA = 0x0302;
         public const uint GL_ONE_MINUS_SRC_ALPHA = 0x0303;
-        public const uint GL_CCW = 0x0901;
+        public const uint GL_CW = 0x0900;
         public const uint GL_CULL_FACE = 0x0B44;
         public const uint GL_DEPTH_TEST = 0x0B71;
         public const uint GL_BLEND = 0x0BE2;
