@@ -47,17 +47,19 @@ namespace DNN3DSelect
         {
             lock (access)
             {
-                using (RegistryKey dnnKey = Registry.CurrentUser.
-                    CreateSubKey("Software\\" + ProductInfo.Instance.CompanyName + "\\" + ProductInfo.Instance.ProductName))
+                RegistryKey dnnKey = Registry.CurrentUser.
+                    CreateSubKey("Software\\" + ProductInfo.Instance.CompanyName + "\\" + ProductInfo.Instance.ProductName);
+                try
                 {
-                    try
-                    {
-                        dnnKey.SetValue("ServiceAddress", serviceAddress);
-                    }
-                    catch (Exception e)
-                    {
-                        throw new Exception("Couldn't save settings, reason: " + e.Message);
-                    }
+                    dnnKey.SetValue("ServiceAddress", serviceAddress);
+                }
+                catch (Exception e)
+                {
+                    throw new Exception("Couldn't save settings, reason: " + e.Message);
+                }
+                finally
+                {
+                    dnnKey.Close();
                 }
             }
         }
