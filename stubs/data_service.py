@@ -22,7 +22,7 @@ import subprocess
 import threading
 import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qsl, urlsplit
+from urllib.parse import unquote, urlsplit
 
 FILTERS = ['wind', 'precipitation', 'fog', 'data_set_type', 'orchard_type', 'fruit_type',
            'time_of_day', 'fruit_color', 'label']
@@ -139,7 +139,9 @@ def point_cloud(dataset, palette):
 
 
 def find(query):
-    wanted = [(name, values.split(';')) for name, values in parse_qsl(query, keep_blank_values=True)]
+    # Values are joined by ';' and each is URL-encoded, so the query is split before it is decoded.
+    pairs = [part.partition('=') for part in query.split('&') if part]
+    wanted = [(unquote(name), [unquote(value) for value in values.split(';')]) for name, _, values in pairs]
     found = []
     for entry_id, dataset in sorted(datasets.items()):
         have = {name: [dataset['metadata'].get(name)] for name in METADATA_FIELDS}
