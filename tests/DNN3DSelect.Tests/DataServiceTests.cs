@@ -128,7 +128,7 @@ namespace DNN3DSelect.Tests
             List<string> names = Client.GetFilters().Where(f => f.FilterType == ClientThread.Filter.Type.String && f.Values.Count > 0).Select(f => f.Name).ToList();
             Assert.Subset(new HashSet<string>(names), new HashSet<string> { "wind", "precipitation", "fog", "data_set_type", "orchard_type", "fruit_type", "time_of_day", "fruit_color", "label" });
 
-            Assert.Equal(new List<uint> { 1 }, Client.Search(new List<ClientThread.Filter> { Filter("label", "apple", "pear"), Filter("data_set_type", "TRAIN", "VALIDATION") }));
+            Assert.Equal(new List<uint> { 1 }, Client.Search(new List<ClientThread.Filter> { Filter("label", "apple", "pear"), Filter("data_set_type", "TRAIN", "UNKNOWN") }));
 
             bool usePalette = Client.UsePalette;
             try
