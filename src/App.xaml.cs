@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Net.Http;
 
 namespace DNN3DSelect
 {

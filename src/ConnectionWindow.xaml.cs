@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.CodeDom.Compiler;
 
 namespace DNN3DSelect {
   /// <summary>

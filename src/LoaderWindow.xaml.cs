@@ -57,7 +57,7 @@ namespace DNN3DSelect
             {
                 MainWindow mainwindow = Owner as MainWindow;
                 ClientThread.Entry entry = null;
-                var filters = null as System.Collections.Generic.List<ClientThread.Filter>;
+                System.Collections.Generic.List<ClientThread.Filter> filters = null;
 
 
                 switch (type)
