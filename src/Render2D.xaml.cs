@@ -443,8 +443,6 @@ namespace DNN3DSelect
 
         private void OpenGLControl_OpenGLInitialized(object sender, OpenGLEventArgs args)
         {
-            var gl = args.OpenGL;
-           
         }
 
         private void OpenGLControl_Resized(object sender, OpenGLEventArgs args)
@@ -452,8 +450,8 @@ namespace DNN3DSelect
             // Get the OpenGL object.
             var gl = args.OpenGL;
 
-            render_size.X = (int)gl.RenderContextProvider.Width;
-            render_size.Y = (int)gl.RenderContextProvider.Height;
+            render_size.X = gl.RenderContextProvider.Width;
+            render_size.Y = gl.RenderContextProvider.Height;
 
             ValidateOffset();
         }
@@ -502,8 +500,6 @@ namespace DNN3DSelect
                 // The offset shifts in proportion to where the cursor is, so the zoom stays
                 // roughly anchored under the pointer.
                 offset.X += args.GetPosition(this).X * koef / render_size.X;
-
-                double k = render_size.X * image_size.Y / (render_size.Y * image_size.X * scale);
 
                 offset.Y += args.GetPosition(this).Y * koef * image_size.X / (render_size.X * image_size.Y);
 
@@ -688,7 +684,7 @@ namespace DNN3DSelect
                     if (new_object != null)
                     {
                         // The size is measured from the fixed start corner. Dragging up or left
-                        // gives negative sizes, which Fix presumably normalises when the button is
+                        // gives negative sizes, which Fix normalises when the button is
                         // released.
                         new_object.Size.X = GetRealX(args.GetPosition(this)) - new_object.Position.X;
                         new_object.Size.Y = GetRealY(args.GetPosition(this)) - new_object.Position.Y;
