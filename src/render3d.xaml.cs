@@ -282,15 +282,15 @@ namespace DNN3DSelect
             // The starting observer stands 10 units from the view centre at a yaw of -30° and 5
             // units up. That gives X = centre + 5 and Z = centre + 8.66. The pitch, atan(5/10) ≈
             // 26.6°, points back at the centre.
-            observer_pos = new Point3D((double)(VIEW_CENTER_POS_X - (float)(OBS_START_POS_DISTANCE * Math.Sin(OBS_START_POS_ANGLE * Math.PI / 180))),
-              (double)(VIEW_CENTER_POS_Y + OBS_START_POS_HEIGHT),
-              (double)(VIEW_CENTER_POS_Z + (float)(OBS_START_POS_DISTANCE * Math.Cos(OBS_START_POS_ANGLE * Math.PI / 180))));
-            observer_angle = new Point2D((double)OBS_START_POS_ANGLE,
-              (double)(float)(Math.Atan(OBS_START_POS_HEIGHT / OBS_START_POS_DISTANCE) * 180 / Math.PI));
+            observer_pos = new Point3D(VIEW_CENTER_POS_X - (float)(OBS_START_POS_DISTANCE * Math.Sin(OBS_START_POS_ANGLE * Math.PI / 180)),
+              VIEW_CENTER_POS_Y + OBS_START_POS_HEIGHT,
+              VIEW_CENTER_POS_Z + (float)(OBS_START_POS_DISTANCE * Math.Cos(OBS_START_POS_ANGLE * Math.PI / 180)));
+            observer_angle = new Point2D(OBS_START_POS_ANGLE,
+              (float)(Math.Atan(OBS_START_POS_HEIGHT / OBS_START_POS_DISTANCE) * 180 / Math.PI));
 
-            cam_pos = new Point3D((double)CAM_POS_X, (double)CAM_POS_Y, (double)CAM_POS_Z);
+            cam_pos = new Point3D(CAM_POS_X, CAM_POS_Y, CAM_POS_Z);
             cam_angle = new Point3D(0.0, 0.0, 0.0);
-            cam_fov = new Point2D((double)CAM_FOV_HORIZ, (double)CAM_FOV_VERT);
+            cam_fov = new Point2D(CAM_FOV_HORIZ, CAM_FOV_VERT);
 
             font = new Font("Euphemia");
 
@@ -300,8 +300,7 @@ namespace DNN3DSelect
                 // Button images are looked up in the resources by the same strings as the buttons
                 // array. The order of that array decides which image, and which preset, each slot
                 // gets.
-                Texture new_texture = new Texture(Properties.Resources.ResourceManager.GetObject(it) as System.Drawing.Bitmap, false);
-                textures.Add(new_texture);
+                textures.Add(new Texture(Properties.Resources.ResourceManager.GetObject(it) as System.Drawing.Bitmap, false));
             }
             foreach (Texture it in textures)
                 it.Normalize(512);
@@ -461,7 +460,7 @@ namespace DNN3DSelect
             float dh = dw / (float)font.ScreenRatio;
 
             gl.LoadIdentity();
-            gl.Frustum(-AXIS_LEFT_OFFSET * 2 * dw, (2 - AXIS_LEFT_OFFSET * 2) * dw, -AXIS_BOTTOM_OFFSET * 2 * dh, (2 - AXIS_LEFT_OFFSET * 2) * dh, 1.0f, 1000.0f);
+            gl.Frustum(-AXIS_LEFT_OFFSET * 2 * dw, (2 - AXIS_LEFT_OFFSET * 2) * dw, -AXIS_BOTTOM_OFFSET * 2 * dh, (2 - AXIS_BOTTOM_OFFSET * 2) * dh, 1.0f, 1000.0f);
 
             gl.Begin(OpenGL.GL_QUADS);
 
@@ -742,9 +741,9 @@ namespace DNN3DSelect
 
                 // Colour is packed as 0xRRGGBB in the low 24 bits. Dividing by 256 maps 255 to
                 // about 0.996, not 1.0.
-                gl.Color((double)((point.Color >> 16) & 0xFF) / 256.0,
-                  (double)((point.Color >> 8) & 0xFF) / 256.0,
-                  (double)(point.Color & 0xFF) / 256.0, alpha);
+                gl.Color(((point.Color >> 16) & 0xFF) / 256.0,
+                  ((point.Color >> 8) & 0xFF) / 256.0,
+                  (point.Color & 0xFF) / 256.0, alpha);
                 // The pentagon is split into three triangles: 0-1-4, 4-1-2 and 4-2-3. Their
                 // winding has to stay consistent with the CW front face set at initialisation,
                 // because face culling is enabled. Z is negated to turn the data's
@@ -898,12 +897,12 @@ namespace DNN3DSelect
                     // shows the angle between the horizontal projection and the full direction.
                     for (int j = 0; j < 10; j += 1)
                     {
-                        vector_end = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(((double)j) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j) / 10.0 * vector.X * Math.PI / 180.0));
-                        var vector_end2 = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0));
+                        vector_end = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(j / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(j / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(j / 10.0 * vector.X * Math.PI / 180.0));
+                        var vector_end2 = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0));
                         gl.Vertex(vector_end.X * POINT_CLOUD_SCALE, vector_end.Y * POINT_CLOUD_SCALE, -vector_end.Z * POINT_CLOUD_SCALE);
                         gl.Vertex(vector_end2.X * POINT_CLOUD_SCALE, vector_end2.Y * POINT_CLOUD_SCALE, -vector_end2.Z * POINT_CLOUD_SCALE);
                     }
@@ -927,12 +926,12 @@ namespace DNN3DSelect
 
                     for (int j = 0; j < 10; j += 1)
                     {
-                        vector_end = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(((double)j) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j) / 10.0 * vector.X * Math.PI / 180.0));
-                        var vector_end2 = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
-                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(((double)j + 1.0) / 10.0 * vector.X * Math.PI / 180.0));
+                        vector_end = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos(j / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin(j / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos(j / 10.0 * vector.X * Math.PI / 180.0));
+                        var vector_end2 = new Point3D(center_rev.X + VECTOR_LENGTH * 0.4 * Math.Sin(vector.Y * Math.PI / 180.0) * Math.Cos((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Y + VECTOR_LENGTH * 0.4 * Math.Sin((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0),
+                          center_rev.Z - VECTOR_LENGTH * 0.4 * Math.Cos(vector.Y * Math.PI / 180.0) * Math.Cos((j + 1.0) / 10.0 * vector.X * Math.PI / 180.0));
                         gl.Vertex(vector_end.X * POINT_CLOUD_SCALE, vector_end.Y * POINT_CLOUD_SCALE, -vector_end.Z * POINT_CLOUD_SCALE);
                         gl.Vertex(vector_end2.X * POINT_CLOUD_SCALE, vector_end2.Y * POINT_CLOUD_SCALE, -vector_end2.Z * POINT_CLOUD_SCALE);
                     }
@@ -1126,29 +1125,29 @@ namespace DNN3DSelect
             // This is the horizontal half-extent at the near plane (1.0) for HORIZONTAL_FOV:
             // tan(50°) ≈ 1.19. The vertical extent follows the window aspect, so pixels stay
             // square.
-            float aspect = (float)Math.Tan(HORIZONTAL_FOV * Math.PI / 360);
-            float height = aspect * (float)gl.RenderContextProvider.Height / (float)gl.RenderContextProvider.Width;
+            float width = (float)Math.Tan(HORIZONTAL_FOV * Math.PI / 360);
+            float height = width * gl.RenderContextProvider.Height / gl.RenderContextProvider.Width;
             // ScreenRatio is width over height. Text, the axis gizmo and the button layout all
             // read it, so it must be set before the first draw.
-            font.ScreenRatio = (double)gl.RenderContextProvider.Width / (double)gl.RenderContextProvider.Height;
+            font.ScreenRatio = (double)gl.RenderContextProvider.Width / gl.RenderContextProvider.Height;
 
             gl.MatrixMode(OpenGL.GL_PROJECTION);
             gl.LoadIdentity();
-            gl.Frustum(-aspect, aspect, -height, height, 1.0, 1000.0);
+            gl.Frustum(-width, width, -height, height, 1.0, 1000.0);
         }
 
         private static MouseAction GetMouseActionByKeyPressed()
         {
             // GetKeyboardState needs a 256-byte buffer, one entry per virtual-key code.
-            byte[] chars = new byte[256];
-            NativeGetKeyboardState(chars);
+            byte[] keyStates = new byte[256];
+            NativeGetKeyboardState(keyStates);
 
             // A set high bit (128) in a GetKeyboardState entry means the key is down. Shift is
             // tested before Ctrl, so holding both gives Vectors.
-            if ((chars[VK_SHIFT] & 128) > 0)
+            if ((keyStates[VK_SHIFT] & 128) > 0)
                 return MouseAction.Vectors;
 
-            if ((chars[VK_CONTROL] & 128) > 0)
+            if ((keyStates[VK_CONTROL] & 128) > 0)
                 return MouseAction.Selection;
 
             return MouseAction.View;
@@ -1299,7 +1298,7 @@ namespace DNN3DSelect
             var pos = args.GetPosition(this);
             // The pixel position is converted to normalised device coordinates: -1..1 on both axes
             // with Y flipped so up is positive. This matches the space the buttons are drawn in.
-            var pos2 = new Point(-1 + 2 * pos.X / this.ActualWidth, 1 - 2 * pos.Y / this.ActualHeight);
+            var normalizedPos = new Point(-1 + 2 * pos.X / this.ActualWidth, 1 - 2 * pos.Y / this.ActualHeight);
 
             for (int i = 0; i < buttons.Length; i += 1)
             {
@@ -1308,10 +1307,10 @@ namespace DNN3DSelect
                 // top button.
                 var button = new Rect(1 - BUTTONS_RIGHT_OFFSET - BUTTONS_WIDTH,
                   -1 + BUTTONS_BOTTOM_OFFSET + ((double)(buttons.Length - i - 1) * ((double)BUTTONS_HEIGHT + BUTTONS_SPACING)) *
-                  (double)font.ScreenRatio, (double)BUTTONS_WIDTH, (double)BUTTONS_HEIGHT * (double)font.ScreenRatio);
+                  font.ScreenRatio, BUTTONS_WIDTH, BUTTONS_HEIGHT * font.ScreenRatio);
                 // A click on a button jumps to a preset view and returns before the drag state is
                 // set, so the click does not also start a drag.
-                if (button.Contains(pos2))
+                if (button.Contains(normalizedPos))
                 {
                     switch (i)
                     {
