@@ -12,7 +12,7 @@ using DNN3DSelect.Properties;
 namespace DNN3DSelect
 {
     /// <summary>
-    /// Interaction logic for render3d.xaml
+    /// Interaction logic for Render3D.xaml
     /// </summary>
     public partial class Render3D : UserControl
     {
