@@ -97,7 +97,7 @@ namespace DNN3DSelect
             }
 
 
-            public void AddAvance(int index, double advance)
+            public void AddAdvance(int index, double advance)
             {
                 this.advances.Add(new CharAdvance(index, advance));
             }
@@ -133,18 +133,18 @@ namespace DNN3DSelect
 
             byte[] data = Properties.Resources.ResourceManager.GetObject(font + ".bin") as byte[];
             int offset = 0;
-            string tmp;
+            string id;
 
             // Each field is length-checked before it is read, so a truncated resource throws a
             // format error instead of an index exception.
             if (data.Length < 4)
                 throw new Exception("Invalid font file format");
 
-            tmp = "";
+            id = "";
             for (; offset < 4; offset++)
-                tmp += ((char)data[offset]).ToString();
+                id += ((char)data[offset]).ToString();
 
-            if (tmp != "FONT")
+            if (id != "FONT")
                 throw new Exception("Invalid font file format");
 
 
@@ -152,7 +152,7 @@ namespace DNN3DSelect
                 throw new Exception("Invalid font file format");
 
             //Name
-            int size = (int)data[offset++];
+            int size = data[offset++];
 
             if (size == 0 || data.Length - offset < size)
                 throw new Exception("Invalid font file format");
@@ -165,7 +165,7 @@ namespace DNN3DSelect
             if (data.Length - offset < 1)
                 throw new Exception("Invalid font file format");
 
-            int ch_divisor = (int)data[offset++];
+            int ch_divisor = data[offset++];
 
 
 
@@ -179,7 +179,7 @@ namespace DNN3DSelect
                 if (data.Length - offset < 1)
                     throw new Exception("Invalid font file format");
 
-                size = (int)data[offset++];
+                size = data[offset++];
 
                 if (size == 0 || data.Length - offset < size)
                     throw new Exception("Invalid font file format");
@@ -192,7 +192,7 @@ namespace DNN3DSelect
                 if (data.Length - offset < 1)
                     throw new Exception("Invalid font file format");
 
-                double width = (double)data[offset++] / (double)ch_divisor;
+                double width = (double)data[offset++] / ch_divisor;
 
 
                 if (data.Length - offset < 2)
@@ -238,7 +238,7 @@ namespace DNN3DSelect
                     if (data.Length - offset < 1)
                         throw new Exception("Invalid font file format");
 
-                    fc.AddAvance(index, (double)(sbyte)data[offset++] / ch_divisor);
+                    fc.AddAdvance(index, (double)(sbyte)data[offset++] / ch_divisor);
                 }
 
 
@@ -384,12 +384,12 @@ namespace DNN3DSelect
                 this.texture.InitGL(gl);
 
 
-            float right = 0;
+            float curTop = 0;
             float curLeft = 0;
             float maxWidth = 0;
             float maxHeight = 0;
 
-            int prevChName = -1;
+            int prevChIndex = -1;
 
             List<float> areaCoords = new List<float>();
             List<float> vertexCoords = new List<float>();
@@ -401,7 +401,7 @@ namespace DNN3DSelect
                     curLeft = 0;
                     // Each line break moves down by one text height. Lines grow downward from y =
                     // 0.
-                    right = right - height;
+                    curTop = curTop - height;
                     continue;
                 }
 
@@ -411,8 +411,8 @@ namespace DNN3DSelect
 
 
                 // Kerning is keyed on the previous glyph's list position, not on its code.
-                if (prevChName != -1)
-                    curLeft += (float)fc.GetAdvance(prevChName) * height;
+                if (prevChIndex != -1)
+                    curLeft += (float)fc.GetAdvance(prevChIndex) * height;
 
 
 
@@ -429,8 +429,8 @@ namespace DNN3DSelect
 
                 float area_left = curLeft + (float)fc.Offset.X * height;
                 float area_right = curLeft + (float)(fc.Offset.X + fc.Size.Width) * height;
-                float area_top = right - (float)fc.Offset.Y * height;
-                float area_bottom = right - (float)(fc.Offset.Y + fc.Size.Height) * height;
+                float area_top = curTop - (float)fc.Offset.Y * height;
+                float area_bottom = curTop - (float)(fc.Offset.Y + fc.Size.Height) * height;
                 
                 vertexCoords.Add(area_left);
                 vertexCoords.Add(area_top);
@@ -451,15 +451,15 @@ namespace DNN3DSelect
                 if (curLeft > maxWidth)
                     maxWidth = curLeft;
 
-                if (-right > maxHeight)
-                    maxHeight = -right;
+                if (-curTop > maxHeight)
+                    maxHeight = -curTop;
                 
 
 
                 // Skips the rest of a multi-character code. The loop's own increment covers the
                 // first character.
                 i += fc.Code.Length - 1;
-                prevChName = chIndex;
+                prevChIndex = chIndex;
             }
 
 
@@ -493,7 +493,7 @@ namespace DNN3DSelect
             // Eight floats make up one quad: four corners with two coordinates each.
             for (int i = 0; i < (vertexCoords.Count >> 3); i++)
             {
-                gl.Color((float)color[0], (float)color[1], (float)color[2], 1.0f);
+                gl.Color(color[0], color[1], color[2], 1.0f);
 
                 gl.TexCoord(areaCoords[(i << 3) + 0], areaCoords[(i << 3) + 1]);
                 gl.Vertex(vertexCoords[(i << 3) + 0], vertexCoords[(i << 3) + 1]);
