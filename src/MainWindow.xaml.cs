@@ -61,16 +61,16 @@ namespace DNN3DSelect
 			
 			// pt.X and pt.Y are treated as fractions of the image; scaling by size minus one keeps
 			// the last row and column in range when a coordinate equals 1.
-			int p = (int) (pt.Y * (extra.imageHeight - 1));
+			int row = (int) (pt.Y * (extra.imageHeight - 1));
 			// Pixels are 4 bytes each, row-major, and the shift by 2 multiplies by 4. Example:
-			// with a 640-pixel-wide image, X mapped to column 10 and Y to row 2 give q = (10 +
+			// with a 640-pixel-wide image, X mapped to column 10 and Y to row 2 give index = (10 +
 			// 2*640) * 4 = 5160. Only the first three bytes of a pixel are read.
-			int q = ((int) (pt.X * (extra.imageWidth - 1)) + p * extra.imageWidth) << 2;
+			int index = ((int) (pt.X * (extra.imageWidth - 1)) + row * extra.imageWidth) << 2;
 			// The first three pixel bytes are packed as 0xRRGGBB in that order, so byte 0 lands in
 			// bits 16..23.
-			return ((0xffu & extra.imageData[q + 0]) << 16) |
-				   ((0xffu & extra.imageData[q + 1]) <<  8) |
-				   ((0xffu & extra.imageData[q + 2]) <<  0);
+			return ((0xffu & extra.imageData[index + 0]) << 16) |
+				   ((0xffu & extra.imageData[index + 1]) <<  8) |
+				   ((0xffu & extra.imageData[index + 2]) <<  0);
 		}
 		
 		protected Entry entry;
@@ -361,7 +361,7 @@ namespace DNN3DSelect
 				// entered yet, the label editor opens.
 				if(objects.SelectedIndex >= 0 && objects.Selected.Label.Text == null) {
 					if(label != null) {
-						objects.Selected.Label.Text = label.Clone() as String;
+						objects.Selected.Label.Text = label;
 					}else {
 						EditLabel_Click(sender, null);
 					}
@@ -445,7 +445,7 @@ namespace DNN3DSelect
 		public void UpdateEmptyLabels(String label = null)
 		{
 			if(label != null) {
-				this.label = label.Clone() as String;
+				this.label = label;
 				objects.Selected.Label.Text = label;
 				if(objects.Checksum != objChecksum) {
 					// An ID of -1 marks a label not yet stored on the server; SaveLabel_Click
