@@ -192,10 +192,10 @@ namespace DNN3DSelect
         {
             // "as" gives null instead of throwing when the JSON does not deserialize to the
             // expected type. The same holds for the other reads below.
-            DataContractJsonSerializer foundSerializer = new DataContractJsonSerializer(typeof(Filter[]));
+            DataContractJsonSerializer filtersSerializer = new DataContractJsonSerializer(typeof(Filter[]));
             Stream jsonStream = await httpClient.GetStreamAsync("data_set/filters").ConfigureAwait(false);
 
-            return foundSerializer.ReadObject(jsonStream) as Filter[];
+            return filtersSerializer.ReadObject(jsonStream) as Filter[];
         }
 
         /// <summary>
@@ -209,12 +209,12 @@ namespace DNN3DSelect
             
             if(filters != null)
             {
-                foreach(Filter value in filters)
+                foreach(Filter filter in filters)
                 {
-                    if(value.name != null && value.type == "str" && value.values != null)
+                    if(filter.name != null && filter.type == "str" && filter.values != null)
                     {
                         string values = "";
-                        foreach(string val in value.values)
+                        foreach(string val in filter.values)
                         {
                             if(values.Length > 0)
                             {
@@ -230,7 +230,7 @@ namespace DNN3DSelect
                             {
                                 uriOptions += "&";
                             }
-                            uriOptions += Uri.EscapeDataString(value.name) + "=" + values;
+                            uriOptions += Uri.EscapeDataString(filter.name) + "=" + values;
                         }
                     }
                 }
@@ -389,13 +389,13 @@ namespace DNN3DSelect
         public async Task<Bitmap> GetImage(uint id, uint image = 0, bool yolo = false)
         {
             // Example path: id 12, image 0, yolo true gives "data_set/12/image/0/yolo".
-            System.Runtime.CompilerServices.ConfiguredTaskAwaitable<byte[]> imageTask = httpClient.GetByteArrayAsync("data_set/" + id.ToString() +
+            byte[] imageData = await httpClient.GetByteArrayAsync("data_set/" + id.ToString() +
                 "/image/" + image.ToString() +
                 (yolo ? "/yolo" : "")).ConfigureAwait(false);
 
             // The Bitmap from FromStream may depend on its stream, so the copy and clone happen
             // while the stream is still open.
-            using (MemoryStream memoryStream = new MemoryStream(await imageTask))
+            using (MemoryStream memoryStream = new MemoryStream(imageData))
             {
                 using (System.Drawing.Image streamImage = System.Drawing.Image.FromStream(memoryStream))
                 using (Bitmap readImage = new Bitmap(streamImage))
