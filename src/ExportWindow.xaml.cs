@@ -211,7 +211,7 @@ namespace DNN3DSelect
 
         /// <summary>
         /// Maps a normalised image point (X, Y in 0..1) and a depth Z to world coordinates, using
-        /// the camera field of view and angles in degrees. tanh and tanv are the focal distances in
+        /// the camera field of view and angles in degrees. focalH and focalV are the focal distances in
         /// image units, e.g. a 90 degree FOV gives 0.5 / tan(45 degrees) = 0.5.
         /// </summary>
         private Point3D CastCameraPoint(ClientThread.Entry entry, Point3D point)
@@ -221,13 +221,13 @@ namespace DNN3DSelect
             if (entry == null)
                 throw new ArgumentNullException(nameof(entry));
 
-            double tanh = 0.5 / Math.Tan(entry.Metadata.CameraFOV.Horizontal * Math.PI / 360.0);
-            double tanv = 0.5 / Math.Tan(entry.Metadata.CameraFOV.Vertical   * Math.PI / 360.0);
+            double focalH = 0.5 / Math.Tan(entry.Metadata.CameraFOV.Horizontal * Math.PI / 360.0);
+            double focalV = 0.5 / Math.Tan(entry.Metadata.CameraFOV.Vertical   * Math.PI / 360.0);
 
             // The image Y axis points down, so the vertical angle is negated before the camera
             // pitch is added.
-            double alfah = Math.Atan((point.X - 0.5) / tanh) * 180.0 / Math.PI + entry.Metadata.CameraPos.Angle.X;
-            double alfav = -Math.Atan((point.Y - 0.5) / tanv) * 180.0 / Math.PI + entry.Metadata.CameraPos.Angle.Y;
+            double alfah = Math.Atan((point.X - 0.5) / focalH) * 180.0 / Math.PI + entry.Metadata.CameraPos.Angle.X;
+            double alfav = -Math.Atan((point.Y - 0.5) / focalV) * 180.0 / Math.PI + entry.Metadata.CameraPos.Angle.Y;
 
             return new Point3D(
                 entry.Metadata.CameraPos.Position.X + point.Z * Math.Tan(alfah * Math.PI / 180.0),
@@ -743,7 +743,7 @@ namespace DNN3DSelect
                     iterator++;
                     // Download takes up the range 5 to 95. For example, 3 of 10 entries gives (0.3
                     // * 90) + 5 = 32.
-                    progress.Value = (int)((System.Convert.ToDouble(iterator) / System.Convert.ToDouble(export.Count) * 90.0) + 5);
+                    progress.Value = (int)(((double)iterator / export.Count * 90.0) + 5);
 
                     if (iterator >= export.Count)
                         status = Status.Done;
@@ -866,7 +866,7 @@ namespace DNN3DSelect
                 if (values.Length == 1 && values[0] == "ALL") {
                     foreach (ClientThread.Filter f in filters) {
                         if (f.Name == "label") {
-                            // This shares the filter's own list rather than copying it.
+                            // Values hands over a copy of the filter's list.
                             exportLabels = f.Values;
                             break;
                         }
