@@ -288,7 +288,7 @@ namespace DNN3DSelect
 
 			public Entry(UInt32 entry_id, Metadata metadata, List<Label> labels, UInt32 images, UInt32 point_clouds)
 			{
-				if (metadata == null) throw new ArgumentNullException("medadata");
+				if (metadata == null) throw new ArgumentNullException("metadata");
 
 				this.entry_id = entry_id;
 				this.metadata = metadata;
